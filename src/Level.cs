@@ -627,7 +627,7 @@ public class Level : MonoBehaviour
 	// UI
 	public void OnClickLevelFinishNext()
 	{
-		LoadingLevelScreen.Show(string.Empty, string.Empty, LoadingLevelScreen.LevelType.Menu);
+		LoadingLevelScreen.Show(string.Empty, string.Empty, LoadingLevelScreen.LevelType.Menu, null, null);
 	}
 
 	public void OnClickLevelFinishUpRate()
@@ -641,7 +641,7 @@ public class Level : MonoBehaviour
 	public void OnClickReturnToMenu()
 	{
 		source.Pause();
-		LoadingLevelScreen.Show(string.Empty, string.Empty, LoadingLevelScreen.LevelType.Menu);
+		LoadingLevelScreen.Show(string.Empty, string.Empty, LoadingLevelScreen.LevelType.Menu, null, null);
 	}
 
 	public void OnClickScoreChange(float i)
@@ -663,7 +663,7 @@ public class Level : MonoBehaviour
 			NetworkMessageHandler.Network_RequestUserMusicRate(musicId, finishMusicRate);
 			// Stored locally so the rating is locked on later visits to this track.
 			PlayerPrefs.SetFloat("musicStar_ratedMusicId_" + musicId, finishMusicRate);
-		});
+		}, null);
 	}
 
 	// Logic

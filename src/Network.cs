@@ -26,6 +26,8 @@ public class Network : MonoBehaviour
 
     public static int downloadDataChunkSize = 1024 * 10;
 
+    public string serverAddress = "203.0.113.10";
+
     // Use this for initialization
     void Awake()
     {
@@ -45,7 +47,7 @@ public class Network : MonoBehaviour
         instance.serverConnection = new NetManager(listener);
         instance.serverConnection.UpdateTime = 50;
         instance.serverConnection.Start();
-        instance.serverConnection.Connect("203.0.113.10", 5555, "musicStarConnection");
+        instance.serverConnection.Connect(instance.serverAddress, 5555, "musicStarConnection");
         listener.NetworkReceiveEvent += instance.OnNetworkReceiveEvent;
         listener.PeerConnectedEvent += instance.OnPeerConnectedEvent;
         listener.PeerDisconnectedEvent += instance.OnPeerDisconnectedEvent;
@@ -64,7 +66,7 @@ public class Network : MonoBehaviour
         if (GetConnectionState() != ConnectionState.disconnected)
             return;
 
-        instance.serverConnection.Connect("203.0.113.10", 5555, "musicStarConnection");
+        instance.serverConnection.Connect(instance.serverAddress, 5555, "musicStarConnection");
         instance.networkUpdate = instance.StartCoroutine("NetworkUpdate");
     }
 
@@ -91,9 +93,9 @@ public class Network : MonoBehaviour
 
     #region Network Events
 
-    void OnNetworkReceiveEvent(NetPeer peer, NetDataReader reader, DeliveryMethod deliveryMethod)
+    void OnNetworkReceiveEvent(NetPeer peer, NetPacketReader reader, byte channel, DeliveryMethod deliveryMethod)
     {
-        NetDataReader data = new NetDataReader(reader.RawData);
+        NetDataReader data = new NetDataReader(reader.GetRemainingBytes());
         if (data == null || data.RawData == null || data.RawData.Length == 0)
         {
             return;

@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Runs the game in the player, in a new data folder, with the console captured.</summary>
+public abstract class PlayerTest : IDisposable
+{
+    protected readonly string data = Directory.CreateTempSubdirectory("game-test").FullName;
+    protected readonly StringWriter log = new StringWriter();
+    readonly TextWriter console = Console.Out;
+
+    protected PlayerTest()
+    {
+        Player.realTime = false;
+        Console.SetOut(TextWriter.Synchronized(log));
+    }
+
+    protected string GameFolder { get { return Application.persistentDataPath + "/Music/"; } }
+
+    protected void Boot()
+    {
+        Player.Start(data, "127.0.0.1");
+        Player.Wait(Player.FrameTime);
+    }
+
+    /// <summary>Restarts the game in the same data folder, as a second run of the player.</summary>
+    protected void Restart()
+    {
+        Player.Stop();
+        Boot();
+    }
+
+    /// <summary>Carries out player commands; a command that finds nothing to act on fails the test.</summary>
+    protected string Do(params string[] commands)
+    {
+        string output = string.Concat(commands.Select(Player.Execute));
+        Assert.DoesNotContain("No active object", output);
+        Assert.DoesNotContain("Error:", output);
+        return output;
+    }
+
+    protected string Screen() { return Player.Screen(); }
+
+    /// <summary>Runs frames until the condition holds, failing after the given real seconds.</summary>
+    protected void WaitFor(Func<bool> condition, double seconds = 20)
+    {
+        DateTime end = DateTime.Now.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.Now < end, "timed out; screen:\n" + Screen() + "\nlog:\n" + log);
+            Player.Wait(0.1f);
+        }
+    }
+
+    protected void WaitForScreen(string text, double seconds = 20) { WaitFor(() => Screen().Contains(text), seconds); }
+
+    protected static string Line(string screen, string path)
+    {
+        return screen.Split('\n').FirstOrDefault(l => l.StartsWith(path) || l.Contains("/" + path)) ?? "";
+    }
+
+    public virtual void Dispose()
+    {
+        Player.Stop();
+        Console.SetOut(console);
+        Directory.Delete(data, true);
+    }
+}
