@@ -554,15 +554,15 @@ public class Level : MonoBehaviour
 		{
 			uiFinishLevelRank.text = "S";
 		}
-		else if (percentage < 1 && percentage >= 0.9)
+		else if (percentage < 1 && percentage >= 0.9f)
 		{
 			uiFinishLevelRank.text = "A";
 		}
-		else if (percentage < 0.9 && percentage >= 0.65)
+		else if (percentage < 0.9f && percentage >= 0.65f)
 		{
 			uiFinishLevelRank.text = "B";
 		}
-		else if (percentage < 0.65 && percentage >= 0.4)
+		else if (percentage < 0.65f && percentage >= 0.4f)
 		{
 			uiFinishLevelRank.text = "C";
 		}

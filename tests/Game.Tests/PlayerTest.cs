@@ -45,6 +45,29 @@ public abstract class PlayerTest : IDisposable
 
     protected string Screen() { return Player.Screen(); }
 
+    /// <summary>Starts with no server, accepts the offline warning and opens the music list.</summary>
+    protected void OpenMusicListOffline()
+    {
+        Boot();
+        WaitForScreen("There is no connection to server");
+        Do("click ClickOnWarningAccept", "click ClickOnMusicListButton");
+    }
+
+    /// <summary>Plays the bundled song from the offline list until the level is ready.</summary>
+    protected Level PlayBundledSong()
+    {
+        OpenMusicListOffline();
+        return PlaySelected();
+    }
+
+    /// <summary>Plays the first song of the open music list and waits until the loading screen is gone.</summary>
+    protected Level PlaySelected()
+    {
+        Do("click ClickOnMusicButton", "click ClickOnMusicPlayButton");
+        WaitFor(() => Level.GetInstance() != null && !Screen().Contains("LoadingLevelScreen/Canvas"));
+        return Level.GetInstance();
+    }
+
     /// <summary>Runs frames until the condition holds, failing after the given real seconds.</summary>
     protected void WaitFor(Func<bool> condition, double seconds = 20)
     {
