@@ -9,7 +9,7 @@ using Xunit;
 /// <summary>Runs the game in the player, in a new data folder, with the console captured.</summary>
 public abstract class PlayerTest : IDisposable
 {
-    protected readonly string data = Directory.CreateTempSubdirectory("game-test").FullName;
+    protected string data = Directory.CreateTempSubdirectory("game-test").FullName;
     protected readonly StringWriter log = new StringWriter();
     readonly TextWriter console = Console.Out;
 
@@ -33,6 +33,17 @@ public abstract class PlayerTest : IDisposable
         Player.Stop();
         Boot();
     }
+
+    /// <summary>Stops the game and starts it on another phone, with a data folder of its own.</summary>
+    protected void BootAnotherPhone()
+    {
+        Player.Stop();
+        Directory.Delete(data, true);
+        data = Directory.CreateTempSubdirectory("game-test").FullName;
+        Boot();
+    }
+
+    protected void WaitForList() { WaitFor(() => !Screen().Contains("Please wait...")); }
 
     /// <summary>Carries out player commands; a command that finds nothing to act on fails the test.</summary>
     protected string Do(params string[] commands)
