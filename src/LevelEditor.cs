@@ -317,11 +317,11 @@ public class LevelEditor : MonoBehaviour
     {
         ShowEnsurePanel("Are you sure you want to clear all color points?", () =>
         {
-            // Clearing goes through every grid button so the visuals and the note list are cleared
-            // together.
+            // Clearing goes through every grid button, those of beats out of view too, so the
+            // visuals and the note list are cleared together.
             for (int i = 0; i < beatList.Count; ++i)
             {
-                var nodes = beatList[i].GetComponentsInChildren<NodeButton>();
+                var nodes = beatList[i].GetComponentsInChildren<NodeButton>(true);
 
                 for (int j = 0; j < nodes.Length; ++j)
                 {

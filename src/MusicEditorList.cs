@@ -339,9 +339,8 @@ public class MusicEditorList : MonoBehaviour
         bool doPlatformFolderExist = false;
         XmlReaderSettings settings = new XmlReaderSettings();
 
-        // The existence check uses the windows music folder while the search uses the android game
-        // folder.
-        if (Directory.Exists(Game.windows_musicFolderPath + selectedMusic.name + "/"))
+        // The track is looked for in the game folder, where LevelEditor.SaveTrack writes it.
+        if (Directory.Exists(Game.android_gameFolderPath + selectedMusic.name + "/"))
         {
             tracks = directory.GetFiles(selectedMusic.name + "_Track.xml", SearchOption.AllDirectories);
             if (tracks != null)

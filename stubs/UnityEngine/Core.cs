@@ -176,10 +176,10 @@ namespace UnityEngine
 
         public T GetComponent<T>() { return gameObject.components.OfType<T>().FirstOrDefault(); }
 
-        // Like Unity, only objects active in the hierarchy are searched.
-        public T[] GetComponentsInChildren<T>()
+        // Like Unity, only objects active in the hierarchy are searched unless inactive ones are asked for.
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
-            return gameObject.Tree().Where(go => go.activeInHierarchy).SelectMany(go => go.components.OfType<T>()).ToArray();
+            return gameObject.Tree().Where(go => includeInactive || go.activeInHierarchy).SelectMany(go => go.components.OfType<T>()).ToArray();
         }
 
         internal virtual Component Clone() { return (Component)MemberwiseClone(); }

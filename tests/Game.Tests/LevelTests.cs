@@ -55,13 +55,13 @@ public class LevelTests : PlayerTest
     {
         PlayBundledSong();
         Do("click OnClickReturnToMenu");
-        WaitForScreen("MainMenuHolder/ClickOnMusicListButton");
+        WaitForMenu();
         Assert.Null(Object.FindObjectOfType<Level>());
         Do("click ClickOnMusicListButton");
         PlaySelected();
         WaitForScreen("OnClickLevelFinishNext");
         Do("click OnClickLevelFinishNext");
-        WaitForScreen("MainMenuHolder/ClickOnMusicListButton");
+        WaitForMenu();
     }
 
     [Theory]

@@ -70,7 +70,7 @@ public class OnlineTests : OnlineTest
         Assert.DoesNotContain("\"Sunrise\"", screen);
         Assert.Contains("MusicButton(Clone)/ClickOnMusicButton/NotDownloaded = \"not downloaded\"", screen);
         Do("select uiSortDropdown 1");
-        WaitFor(() => MusicList.GetMusicListCount() == 2);
+        WaitForList();
         screen = Screen();
         Assert.True(screen.IndexOf("\"Aurora\"") < screen.IndexOf("\"Nightfall\""), "sorted by name on the server");
         Assert.Contains("sort 1", log.ToString());
@@ -103,7 +103,7 @@ public class OnlineTests : OnlineTest
         Do("click ClickOnMusicListButton");
         PlayToTheEnd("0 1");
         Do("click OnClickLevelFinishNext");
-        WaitForScreen("ClickOnMusicListButton");
+        WaitForMenu();
         WaitForList();
         Do("click ClickOnMusicListButton", "click ClickOnMusicButton", "click ClickOnShowHighscore");
         WaitForScreen("HighscoreRow(Clone)");
@@ -128,14 +128,14 @@ public class OnlineTests : OnlineTest
         Do("wait 5.5");
         Assert.True(Level.GetInstance().source.isPlaying);
         Do("click OnClickReturnToMenu");
-        WaitForScreen("ClickOnMusicListButton");
+        WaitForMenu();
         WaitForList();
         Do("click ClickOnMusicListButton");
         Assert.Contains("ClickOnMusicButton/Downloaded = \"downloaded\"", Screen());
         PlaySelected();
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(log.ToString(), "chunks sent"));
         Do("click OnClickReturnToMenu");
-        WaitForScreen("ClickOnMusicListButton");
+        WaitForMenu();
         WaitForList();
         Do("click ClickOnMusicListButton", "click ClickOnMusicRemoveButton");
         Assert.False(Directory.Exists(GameFolder + "3"));
@@ -152,7 +152,7 @@ public class OnlineTests : OnlineTest
         Do("click OnClickScoreChange[3]", "click OnClickRateMusicButton");
         Assert.Contains("rate this music by '4' stars?", Screen());
         Do("click ClickButtonOnAccept", "click OnClickLevelFinishNext");
-        WaitForScreen("ClickOnMusicListButton");
+        WaitForMenu();
         WaitForList();
         Do("click ClickOnMusicListButton");
         Transform fill = Player.Find("MusicButton(Clone)/ScoreBackground/Bar/Fill").transform;

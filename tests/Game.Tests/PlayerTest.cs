@@ -43,6 +43,12 @@ public abstract class PlayerTest : IDisposable
         Boot();
     }
 
+    /// <summary>Waits until the main menu is back and the loading screen is gone.</summary>
+    protected void WaitForMenu()
+    {
+        WaitFor(() => Screen().Contains("MainMenuHolder") && !Screen().Contains("LoadingLevelScreen/Canvas"));
+    }
+
     protected void WaitForList() { WaitFor(() => !Screen().Contains("Please wait...")); }
 
     /// <summary>Carries out player commands; a command that finds nothing to act on fails the test.</summary>
@@ -86,7 +92,7 @@ public abstract class PlayerTest : IDisposable
         while (!condition())
         {
             Assert.True(DateTime.Now < end, "timed out; screen:\n" + Screen() + "\nlog:\n" + log);
-            Player.Wait(0.1f);
+            Player.Wait(Player.FrameTime);
         }
     }
 
