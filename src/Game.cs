@@ -64,6 +64,7 @@ public class Game : MonoBehaviour
 
         android_musicFolderPath = Application.persistentDataPath.Substring(0, Application.persistentDataPath.IndexOf("Android")) + "Music/";
         android_gameFolderPath = Application.persistentDataPath + "/Music/";
+        GetUserInformation();
 
         Application.targetFrameRate = -1;
 
