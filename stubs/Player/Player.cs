@@ -32,9 +32,25 @@ public static class Player
         }
         int at = Array.IndexOf(args, "--server");
         Start(args[0], at >= 0 && at + 1 < args.Length ? args[at + 1] : "127.0.0.1");
-        string line;
-        while (!HasQuit && (line = Console.ReadLine()) != null && line.Trim() != "quit")
+        // Typed at a terminal, the game keeps running its frames while the next line is awaited.
+        var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+        new Thread(() =>
+        {
+            string read;
+            while ((read = Console.ReadLine()) != null) lines.Add(read);
+            lines.CompleteAdding();
+        }) { IsBackground = true }.Start();
+        while (!HasQuit)
+        {
+            if (!lines.TryTake(out string line, Console.IsInputRedirected ? Timeout.Infinite : 0))
+            {
+                if (lines.IsCompleted) break;
+                Wait(FrameTime);
+                continue;
+            }
+            if (line.Trim() == "quit") break;
             Console.Write(Execute(line));
+        }
         Stop();
         return 0;
     }

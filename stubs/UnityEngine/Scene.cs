@@ -122,10 +122,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        internal int buildIndex;
-    }
+    public struct Scene { }
 
     public enum LoadSceneMode { Single, Additive }
 
@@ -171,7 +168,7 @@ namespace UnityEngine.SceneManagement
             finally { Engine.deferAwake = false; }
             foreach (GameObject root in Engine.roots.GetRange(firstNew, Engine.roots.Count - firstNew))
                 Engine.Activated(root);
-            sceneLoaded?.Invoke(new Scene { buildIndex = index }, LoadSceneMode.Single);
+            sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single);
         }
 
         internal static void Reset()

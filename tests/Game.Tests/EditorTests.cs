@@ -5,14 +5,10 @@ using Xunit;
 
 public class EditorTests : PlayerTest
 {
-    static readonly string bundledMp3 = Path.Combine(System.AppContext.BaseDirectory, "Resources/Music/Sunrise/Sunrise.mp3");
-
     /// <summary>Puts Beta.mp3 and sub/Alpha.mp3 in the phone's music folder and opens the editor list offline.</summary>
     void OpenEditorList()
     {
-        Directory.CreateDirectory(data + "/Music/sub");
-        File.Copy(bundledMp3, data + "/Music/Beta.mp3");
-        File.Copy(bundledMp3, data + "/Music/sub/Alpha.mp3");
+        PutOnPhone("Beta", "sub/Alpha");
         Boot();
         WaitForScreen("There is no connection to server");
         Do("click ClickOnWarningAccept", "click ClickOnMusicEditorListButton");

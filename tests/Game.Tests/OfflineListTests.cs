@@ -3,12 +3,10 @@ using Xunit;
 
 public class OfflineListTests : PlayerTest
 {
-    static readonly string bundledMp3 = Path.Combine(System.AppContext.BaseDirectory, "Resources/Music/Sunrise/Sunrise.mp3");
-
     void AddSong(string folder, string name)
     {
         Directory.CreateDirectory(GameFolder + folder);
-        File.Copy(bundledMp3, GameFolder + folder + "/" + name + ".mp3");
+        File.Copy(bundledSong + ".mp3", GameFolder + folder + "/" + name + ".mp3");
         File.WriteAllText(GameFolder + folder + "/" + name + "_Track.xml", "<TrackInfo><game offset=\"0\" bpm=\"120\"/></TrackInfo>");
     }
 

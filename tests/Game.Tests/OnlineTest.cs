@@ -17,9 +17,8 @@ public abstract class OnlineTest : PlayerTest
     {
         string folder = Path.Combine(serverFolder, id.ToString());
         Directory.CreateDirectory(folder);
-        string bundled = Path.Combine(System.AppContext.BaseDirectory, "Resources/Music/Sunrise/Sunrise");
-        File.Copy(bundled + ".mp3", Path.Combine(folder, name + ".mp3"));
-        File.Copy(bundled + "_Track.xml", Path.Combine(folder, name + "_Track.xml"));
+        File.Copy(bundledSong + ".mp3", Path.Combine(folder, name + ".mp3"));
+        File.Copy(bundledSong + "_Track.xml", Path.Combine(folder, name + "_Track.xml"));
         File.WriteAllText(Path.Combine(folder, name + "_Info.xml"),
             "<r><Info creator=\"" + creator + "\" originalMusic=\"0\" description=\"" + description + "\" url=\"https://example.com/" + id + "\"/></r>");
     }

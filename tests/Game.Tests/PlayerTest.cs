@@ -19,7 +19,20 @@ public abstract class PlayerTest : IDisposable
         Console.SetOut(TextWriter.Synchronized(log));
     }
 
+    /// <summary>The bundled song's files, without their endings.</summary>
+    protected static readonly string bundledSong = Path.Combine(AppContext.BaseDirectory, "Resources/Music/Sunrise/Sunrise");
+
     protected string GameFolder { get { return Application.persistentDataPath + "/Music/"; } }
+
+    /// <summary>Puts copies of the bundled mp3 in the phone's music folder under the given names.</summary>
+    protected void PutOnPhone(params string[] names)
+    {
+        foreach (string name in names)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(data + "/Music/" + name));
+            File.Copy(bundledSong + ".mp3", data + "/Music/" + name + ".mp3");
+        }
+    }
 
     protected void Boot()
     {

@@ -6,10 +6,7 @@ public class PublishTests : OnlineTest
     [Fact]
     public void PublishUploadsASavedTrackThatThenListsOnline()
     {
-        string mp3 = Path.Combine(System.AppContext.BaseDirectory, "Resources/Music/Sunrise/Sunrise.mp3");
-        Directory.CreateDirectory(data + "/Music");
-        File.Copy(mp3, data + "/Music/Alpha.mp3");
-        File.Copy(mp3, data + "/Music/Nightfall.mp3");
+        PutOnPhone("Alpha", "Nightfall");
         Boot();
         Register("Bob");
         Do("click ClickOnMusicEditorListButton", "click EditorMusicButton(Clone)[0]/ClickOnMusicButton", "click ClickOnPublishButton");
@@ -23,7 +20,7 @@ public class PublishTests : OnlineTest
            "click ClickOnPublishButton", "click ClickButtonOnAccept");
         WaitForScreen("Uploading music file");
         WaitForScreen("Your track was successfully uploaded to server!");
-        Assert.Equal(File.ReadAllBytes(mp3), File.ReadAllBytes(serverFolder + "/4/Alpha.mp3"));
+        Assert.Equal(File.ReadAllBytes(bundledSong + ".mp3"), File.ReadAllBytes(serverFolder + "/4/Alpha.mp3"));
         Assert.Equal(File.ReadAllBytes(GameFolder + "Alpha/Alpha_Track.xml"), File.ReadAllBytes(serverFolder + "/4/Alpha_Track.xml"));
 
         Do("click ClickOnWarningAccept", "click EditorMusicButton(Clone)[1]/ClickOnMusicButton", "type uiDescriptionInputField Again");

@@ -6,10 +6,7 @@ public class UserDataTests : OnlineTest
     [Fact]
     public void UserDataKeepsNameAndPlayTimesForTheNextStart()
     {
-        string mp3 = Path.Combine(System.AppContext.BaseDirectory, "Resources/Music/Sunrise/Sunrise.mp3");
-        Directory.CreateDirectory(data + "/Music");
-        File.Copy(mp3, data + "/Music/Alpha.mp3");
-        File.Copy(mp3, data + "/Music/Beta.mp3");
+        PutOnPhone("Alpha", "Beta");
         Boot();
         Register("Bob");
         Do("click ClickOnMusicListButton");
