@@ -267,7 +267,6 @@ namespace UnityEngine
             var copy = (MonoBehaviour)Activator.CreateInstance(GetType(), true);
             foreach (FieldInfo field in GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
                 field.SetValue(copy, field.GetValue(this));
-            copy.enabled = enabled;
             return copy;
         }
 
