@@ -150,6 +150,8 @@ public static class Player
 
     static IEnumerable<GameObject> Active(IEnumerable<GameObject> objects) { return objects.Where(go => go.activeInHierarchy); }
 
+    static IEnumerable<GameObject> AllObjects() { return Engine.roots.ToArray().SelectMany(root => root.Tree()); }
+
     static IEnumerable<GameObject> Below(GameObject go) { return go.Tree().Skip(1); }
 
     /// <summary>
@@ -158,7 +160,7 @@ public static class Player
     /// </summary>
     public static GameObject Find(string path)
     {
-        IEnumerable<GameObject> scope = Engine.roots.ToArray().SelectMany(root => root.Tree());
+        IEnumerable<GameObject> scope = AllObjects();
         GameObject found = null;
         foreach (string part in path.Split('/'))
         {
@@ -185,7 +187,7 @@ public static class Player
     public static string Screen()
     {
         var text = new StringBuilder();
-        foreach (GameObject go in Active(Engine.roots.ToArray().SelectMany(root => root.Tree())))
+        foreach (GameObject go in Active(AllObjects()))
             foreach (Component c in go.components)
             {
                 if (c is Text label) text.AppendLine(PathOf(go) + " = \"" + label.text + "\"");

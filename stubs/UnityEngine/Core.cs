@@ -119,7 +119,7 @@ namespace UnityEngine
             Engine.live.Add(component);
         }
 
-        internal T GetComponent<T>() where T : class { return components.OfType<T>().FirstOrDefault(); }
+        internal T GetComponent<T>() { return components.OfType<T>().FirstOrDefault(); }
 
         internal IEnumerable<GameObject> Tree()
         {
@@ -174,7 +174,7 @@ namespace UnityEngine
         public Transform transform { get { return gameObject.transform; } }
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
 
-        public T GetComponent<T>() { return gameObject.components.OfType<T>().FirstOrDefault(); }
+        public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
 
         // Like Unity, only objects active in the hierarchy are searched unless inactive ones are asked for.
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
