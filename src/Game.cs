@@ -62,7 +62,9 @@ public class Game : MonoBehaviour
         }
         instance = this;
 
-        android_musicFolderPath = Application.persistentDataPath.Substring(0, Application.persistentDataPath.IndexOf("Android")) + "Music/";
+        // On a desktop player the data path has no Android segment; the user's music folder is used there.
+        int androidIndex = Application.persistentDataPath.IndexOf("Android");
+        android_musicFolderPath = androidIndex < 0 ? Environment.GetFolderPath(Environment.SpecialFolder.MyMusic) + "/" : Application.persistentDataPath.Substring(0, androidIndex) + "Music/";
         android_gameFolderPath = Application.persistentDataPath + "/Music/";
         GetUserInformation();
 

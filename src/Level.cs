@@ -157,8 +157,8 @@ public class Level : MonoBehaviour
 			xmlReader.MoveToContent();
 
 			// Any attribute that is missing or fails to parse skips that element silently; a bad
-			// node is dropped, not fatal. float.Parse uses the current culture, so a comma-decimal
-			// locale may misread times.
+			// node is dropped, not fatal. Numbers are read with the invariant format the charts are
+			// written in, whatever the device's locale.
 			while (xmlReader.Read())
 			{
 				try
@@ -168,13 +168,13 @@ public class Level : MonoBehaviour
 						switch (xmlReader.Name)
 						{
 							case "node":
-								float beatTime = float.Parse(xmlReader.GetAttribute("time"));
+								float beatTime = float.Parse(xmlReader.GetAttribute("time"), System.Globalization.CultureInfo.InvariantCulture);
 								NodeButton.NodeColor color = (NodeButton.NodeColor)int.Parse(xmlReader.GetAttribute("color"));
 								nodePoints.Add(new NodePoint(beatTime, color));
 								break;
 
 							case "game": // Game configurations.
-								beatOffset = float.Parse(xmlReader.GetAttribute("offset"));
+								beatOffset = float.Parse(xmlReader.GetAttribute("offset"), System.Globalization.CultureInfo.InvariantCulture);
 								int bpm = int.Parse(xmlReader.GetAttribute("bpm"));
 								// Offset is stored in world units; dividing by beat length gives
 								// beats, then BPM converts to seconds, rounded to two decimals.
@@ -646,7 +646,8 @@ public class Level : MonoBehaviour
 
 	public void OnClickScoreChange(float i)
 	{
-		if (PlayerPrefs.HasKey("musicStar_ratedMusicId_" + musicId))
+		// A rated track shows only its saved rating.
+		if (PlayerPrefs.HasKey("musicStar_ratedMusicId_" + musicId) && i != PlayerPrefs.GetFloat("musicStar_ratedMusicId_" + musicId))
 		{
 			return;
 		}

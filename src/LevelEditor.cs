@@ -242,8 +242,8 @@ public class LevelEditor : MonoBehaviour
             container.AppendChild(body);
 
             XmlAttribute offsetAttr = doc.CreateAttribute("offset");
-            // Written with the current culture's number format.
-            offsetAttr.Value = string.Empty + Level.GetInstance().beatOffset;
+            // Written with the invariant number format that Level.LoadTrack reads.
+            offsetAttr.Value = Level.GetInstance().beatOffset.ToString(System.Globalization.CultureInfo.InvariantCulture);
             body.Attributes.Append(offsetAttr);
 
             XmlAttribute bpmAttr = doc.CreateAttribute("bpm");
@@ -260,7 +260,7 @@ public class LevelEditor : MonoBehaviour
 
                 // Times are written rounded to two decimals, the same rounding the grid buttons
                 // use, so loaded notes match button times.
-                timeAttr.Value = string.Empty + RoundFloat(Level.GetInstance().GetPointList()[i].beatTime, 2);
+                timeAttr.Value = RoundFloat(Level.GetInstance().GetPointList()[i].beatTime, 2).ToString(System.Globalization.CultureInfo.InvariantCulture);
                 colorAttr.Value = string.Empty + (int)Level.GetInstance().GetPointList()[i].color;
 
                 node.Attributes.Append(timeAttr);
@@ -538,8 +538,8 @@ public class LevelEditor : MonoBehaviour
         float[] tempSamples = new float[samples.Length];
         for (int i = 0; i < samples.Length; ++i)
         {
-            // Keeps only odd-index samples, which for stereo data is one channel.
-            if (i % 2 == 0)
+            // Keeps the last channel's samples: odd-index ones for stereo data, every one for mono.
+            if (i % Level.GetInstance().source.clip.channels != Level.GetInstance().source.clip.channels - 1)
                 continue;
 
             tempSamples[index] = samples[i];
@@ -632,11 +632,10 @@ public class LevelEditor : MonoBehaviour
     /// </summary>
     private void AddPointQuick(NodeButton.NodeColor color, float audioTime)
     {
-        quickNoteAdd = true;
-
         // FindIndex gives the first beat past the time, so minus one is the beat holding it; no
-        // match gives -2 and a first-beat match gives -1.
-        int index = beatList.FindIndex(x => x.GetChild(0).GetChild(0).GetComponent<NodeButton>().GetNodeBeatTime() > audioTime) - 1;
+        // match means the last beat holds it, and a first-beat match gives -1.
+        int index = beatList.FindIndex(x => x.GetChild(0).GetChild(0).GetComponent<NodeButton>().GetNodeBeatTime() > audioTime);
+        index = (index == -1 ? beatList.Count : index) - 1;
 
         if (index == -1)
         {
@@ -673,6 +672,7 @@ public class LevelEditor : MonoBehaviour
         }
 
         // Colour enum order must match the child order of each quarter under the beat.
+        quickNoteAdd = true;
         beat.GetChild(sideToChange).GetChild((int)color).GetComponent<NodeButton>().Add(this);
         quickNoteAdd = false;
     }

@@ -80,7 +80,7 @@ public class LoadingLevelScreen : MonoBehaviour
         // The hide callback runs before the hide animation starts, not after it finishes.
         if (instance.callbackOnHide != null)
             instance.callbackOnHide();
-        instance.starParticles.gameObject.SetActive(true);
+        instance.starParticles.gameObject.SetActive(false);
         instance.animator.SetBool("show", false);
     }
 

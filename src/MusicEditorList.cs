@@ -120,9 +120,8 @@ public class MusicEditorList : MonoBehaviour
 
     public void ClickOnMusicLevelEditorButton()
     {
-        // An empty field counts as 0 and so fails the range check; text that is not a number
-        // throws here.
-        int selectedBPM = uiBPMInputField.text == string.Empty ? 0 : int.Parse(uiBPMInputField.text);
+        // An empty field or text that is not a number counts as 0 and so fails the range check.
+        int selectedBPM = int.TryParse(uiBPMInputField.text, out int bpm) ? bpm : 0;
 
         if (selectedBPM < 50 || selectedBPM > 400)
         {
@@ -154,6 +153,7 @@ public class MusicEditorList : MonoBehaviour
     public void ClearSelectedMusic()
     {
         selectedMusic = null;
+        uiMusicInfo.gameObject.SetActive(false);
     }
 
     public void ClickOnSortDropdown(int i)

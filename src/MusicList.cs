@@ -464,6 +464,7 @@ public class MusicList : MonoBehaviour {
     }
     public void ClearSelectedMusic() {
         this.selectedMusic = null;
+        this.uiMusicInfo.gameObject.SetActive(false);
     }
 
     public void ClickOnShowHighscore() {
@@ -530,7 +531,7 @@ public class MusicList : MonoBehaviour {
         selectedMusic.lastPlayTime = System.DateTime.Now;
         // The time is written in the same invariant "yy/MM/dd h:mm:ss tt" pattern that
         // GetMusicListFromLocal parses. Changing one without the other makes ParseExact throw.
-        PlayerPrefs.SetString("musicStar_lastPlayTimeMusic_" + selectedMusic.id, System.DateTime.Now.ToString("yy/MM/dd h:mm:ss tt"));
+        PlayerPrefs.SetString("musicStar_lastPlayTimeMusic_" + selectedMusic.id, System.DateTime.Now.ToString("yy/MM/dd h:mm:ss tt", CultureInfo.InvariantCulture));
         LoadingLevelScreen.Show(this.selectedMusic.name, this.selectedMusic.creator, LoadingLevelScreen.LevelType.Music,
                                 () => {
                                     Level.GetInstance().LoadTrack(this.selectedMusic.name, this.selectedMusic.id, this.IsOriginalMusic(this.selectedMusic.name), false);

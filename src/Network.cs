@@ -356,7 +356,13 @@ public class NetworkMessageHandler
                 break;
             case NetworkMessage.Type.server_answerPublishMusicData:
                 bool isUploaded = data.GetBool();
-                MusicEditorList.CompletePublishedMusic();
+                if (isUploaded)
+                    MusicEditorList.CompletePublishedMusic();
+                else
+                {
+                    WaitingScreen.Complete("Network_RequestUploadWaitingToAnsewrFromServer");
+                    Game.ShowWarning("Your track could not be uploaded to server!", null);
+                }
                 break;
         }
     }

@@ -70,7 +70,7 @@ public class NodePointVisual : MonoBehaviour
 
         Vector3 direction = shitVector - Level.GetInstance().nodePointCentralCore.position;
         // Distance from the core shrinks as progress goes to 1.
-        Vector3 posMove = Level.GetInstance().nodePointCentralCore.position + direction * (Level.GetInstance().nodePointVisualSpawnDistance * (1f - shit));
+        Vector3 posMove = Level.GetInstance().nodePointCentralCore.position + direction * (1f - shit);
 
         if (forcePosition)
             this.transform.position = posMove;

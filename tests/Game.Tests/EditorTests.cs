@@ -40,6 +40,8 @@ public class EditorTests : PlayerTest
         Assert.Contains("uiBPMInputField [InputField] = \"95\"", Screen());
         Do("click EditorMusicButton(Clone)[1]/ClickOnMusicButton");
         Assert.Contains("uiBPMInputField [InputField] = \"\"", Screen());
+        Do("click ClickOnBackToMenuButton", "click ClickOnMusicEditorListButton");
+        Assert.DoesNotContain("uiMusicInfo", Screen());
     }
 
     [Fact]
@@ -66,9 +68,13 @@ public class EditorTests : PlayerTest
     public void EditorBuildsTheWaveformAndTheBeatGridFromTheClip()
     {
         OpenEditorList();
+        // A mono square tone as long as the bundled song.
+        File.Copy(Path.Combine(System.AppContext.BaseDirectory, "Tone.mp3"), data + "/Music/sub/Alpha.mp3", true);
         OpenAlpha("120");
         var objects = Player.Find("AudioTrack").transform.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).ToList();
-        Assert.Equal(324, objects.Count(o => o.name == "WaveBar(Clone)"));
+        var bars = objects.Where(o => o.name == "WaveBar(Clone)").ToList();
+        Assert.Equal(324, bars.Count);
+        Assert.True(bars.Skip(162).Max(o => o.transform.localScale.y) > 0.1f, "the waveform spans the whole clip");
         Assert.Equal(8, objects.Count(o => o.name == "Beat(Clone)"));
         Assert.Equal(0.62f, GridButton("Beat(Clone)[1]/Quarter1/yellow").GetComponent<NodeButton>().GetNodeBeatTime());
         Assert.Null(Player.Find("Beat(Clone)[3]"));

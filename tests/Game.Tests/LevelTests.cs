@@ -12,6 +12,7 @@ public class LevelTests : PlayerTest
         Do("click ClickOnMusicButton", "click ClickOnMusicPlayButton");
         WaitForScreen("uiSongName = \"- Sunrise -\"");
         WaitFor(() => Level.GetInstance() != null && !Screen().Contains("uiSongName"));
+        Assert.False(Object.FindObjectOfType<LoadingLevelScreen>().starParticles.gameObject.activeSelf, "the stars go with the screen");
         AudioSource source = Level.GetInstance().source;
         Assert.Equal("Sunrise", source.clip.name);
         Assert.Equal(0f, source.time);
@@ -25,10 +26,10 @@ public class LevelTests : PlayerTest
     {
         Level level = PlayBundledSong();
         Do("stick 0 1");
-        WaitFor(() => level.source.time > 0.5f);
+        WaitFor(() => Object.FindObjectOfType<NodePointVisual>() != null);
         Transform note = Object.FindObjectOfType<NodePointVisual>().transform;
         Vector3 fromCore = note.position - level.nodePointCentralCore.position;
-        Assert.True(fromCore.y > 0.1f && System.Math.Abs(fromCore.x) < 0.01f, "the yellow note comes from above");
+        Assert.True(fromCore.y > 0.75f && System.Math.Abs(fromCore.x) < 0.01f, "the yellow note comes from above, at the spawn distance");
         WaitFor(() => level.source.time > 1.1f);
         Assert.Contains("uiComboText = \"Combo: 1\"", Screen());
         Assert.Contains("uiTimeText = \"0:01 / 0:04\"", Screen());

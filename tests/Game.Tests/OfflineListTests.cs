@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using Xunit;
 
@@ -39,5 +40,24 @@ public class OfflineListTests : PlayerTest
         Assert.Contains("OpenURL: https://example.com/sunrise", log.ToString());
         Do("click uiMusicInfo/Panel/ClickOnMusicReturnButton");
         Assert.DoesNotContain("uiMusicInfo", Screen());
+    }
+
+    [Fact]
+    public void APlayTimeSavedUnderAnotherLocaleStillLoads()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            PlayBundledSong();
+            Do("click OnClickReturnToMenu");
+            WaitForMenu();
+            Do("click ClickOnMusicListButton");
+            Assert.Contains("MusicButton(Clone)/Name = \"Sunrise\"", Screen());
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }
