@@ -33,44 +33,44 @@ public class NodePointVisual : MonoBehaviour
     private void CalculatePosition(bool forcePosition)
     {
         float duration = 1f / Level.GetInstance().nodePointVisualSpeed * Level.GetInstance().nodePointVisualSpawnDistance;
-        float shit = (Level.GetAudioTime() - (point.GetBeatTime() - duration)) / duration;
+        float progress = (Level.GetAudioTime() - (point.GetBeatTime() - duration)) / duration;
 
         // Notes before their spawn time are removed at once.
-        if (shit < 0f)
+        if (progress < 0f)
         {
             Level.GetInstance().RemoveVisualPoint(this);
             return;
         }
 
-        Vector3 shitVector = Vector3.zero;
+        Vector3 spawnPosition = Vector3.zero;
 
         // Each colour comes from its own side of the core.
         switch (point.color)
         {
-            case NodeButton.NodeColor.blue: shitVector = new Vector3(Level.GetInstance().nodePointVisualSpawnDistance, 0f, 0f); break; // +x
-            case NodeButton.NodeColor.red: shitVector = new Vector3(-Level.GetInstance().nodePointVisualSpawnDistance, 0f, 0f); break; // -x
-            case NodeButton.NodeColor.yellow: shitVector = new Vector3(0f, Level.GetInstance().nodePointVisualSpawnDistance, 0f); break; // +y
-            case NodeButton.NodeColor.green: shitVector = new Vector3(0f, -Level.GetInstance().nodePointVisualSpawnDistance, 0f); break; // -y
+            case NodeButton.NodeColor.blue: spawnPosition = new Vector3(Level.GetInstance().nodePointVisualSpawnDistance, 0f, 0f); break; // +x
+            case NodeButton.NodeColor.red: spawnPosition = new Vector3(-Level.GetInstance().nodePointVisualSpawnDistance, 0f, 0f); break; // -x
+            case NodeButton.NodeColor.yellow: spawnPosition = new Vector3(0f, Level.GetInstance().nodePointVisualSpawnDistance, 0f); break; // +y
+            case NodeButton.NodeColor.green: spawnPosition = new Vector3(0f, -Level.GetInstance().nodePointVisualSpawnDistance, 0f); break; // -y
         }
 
-        shitVector += Level.GetInstance().nodePointCentralCore.position;
+        spawnPosition += Level.GetInstance().nodePointCentralCore.position;
 
         // In the editor only notes within one unit of the core are drawn.
         if (LevelEditor.IsInitialized())
         {
             if (Vector3.Distance(this.transform.position, Level.GetInstance().nodePointCentralCore.position) < 1f)
             {
-                GetComponent<SpriteRenderer>().GetComponent<SpriteRenderer>().enabled = true;
+                GetComponent<SpriteRenderer>().enabled = true;
             }
             else
             {
-                GetComponent<SpriteRenderer>().GetComponent<SpriteRenderer>().enabled = false;
+                GetComponent<SpriteRenderer>().enabled = false;
             }
         }
 
-        Vector3 direction = shitVector - Level.GetInstance().nodePointCentralCore.position;
+        Vector3 direction = spawnPosition - Level.GetInstance().nodePointCentralCore.position;
         // Distance from the core shrinks as progress goes to 1.
-        Vector3 posMove = Level.GetInstance().nodePointCentralCore.position + direction * (1f - shit);
+        Vector3 posMove = Level.GetInstance().nodePointCentralCore.position + direction * (1f - progress);
 
         if (forcePosition)
             this.transform.position = posMove;
@@ -78,7 +78,7 @@ public class NodePointVisual : MonoBehaviour
             this.transform.position = Vector3.Lerp(this.transform.position, posMove, Time.deltaTime * Game.def_movementSpeed);
 
         // At or after the beat the note plays its effect and is removed.
-        if (shit >= 1f)
+        if (progress >= 1f)
         {
             PlayBeat();
         }
