@@ -170,8 +170,7 @@ public class LevelEditor : MonoBehaviour
             return;
 
         // The scrollbar gives 0..1, scaled to clip length, e.g. 0.5 on a 120 s clip seeks to 60 s.
-        float calcualtedValue = Mathf.Clamp01(time) * Level.GetInstance().source.clip.length;
-        Level.GetInstance().source.time = calcualtedValue;
+        Level.GetInstance().source.time = Mathf.Clamp01(time) * Level.GetInstance().source.clip.length;
     }
 
     public void ChangeAudioTimeForward()
@@ -342,19 +341,19 @@ public class LevelEditor : MonoBehaviour
     #region Static methods
 
     /// <summary>
-    /// Despite the name, bps is beats per minute: at 120, 2 s gives 4 beats.
+    /// At 120 bpm, 2 s gives 4 beats.
     /// </summary>
-    public static float TimeToBeat(float time, int bps)
+    public static float TimeToBeat(float time, int bpm)
     {
-        return (bps / 60f) * time;
+        return (bpm / 60f) * time;
     }
 
     /// <summary>
     /// Inverse of TimeToBeat: beat 4 at 120 bpm is 2 s.
     /// </summary>
-    public static float BeatToTime(float beat, int bps)
+    public static float BeatToTime(float beat, int bpm)
     {
-        return beat / bps * 60f;
+        return beat / bpm * 60f;
     }
 
     public static float OffsetToTime()
@@ -465,10 +464,10 @@ public class LevelEditor : MonoBehaviour
                 uiAudioTimeScrollbar.value = (1f / Level.GetInstance().source.clip.length * (int)Level.GetInstance().source.time);
 
             // World units per second: 1.4 units per beat at 120 bpm (0.5 s a beat) gives 2.8.
-            float JESUS_MATH = beatLengthInWorldSpace * (1f / (60f / initData.beatPerMinute));
+            float worldUnitsPerSecond = beatLengthInWorldSpace * (1f / (60f / initData.beatPerMinute));
             // Eases the track toward the place for the current time instead of jumping there.
-            float trackPosX = Mathf.Lerp(audioTrackParent.position.x, Level.GetAudioTime() * -JESUS_MATH, Time.deltaTime * Game.def_movementSpeed);
-            audioTrackParent.transform.position = new Vector3(trackPosX, 0f, 0f);
+            float trackPosX = Mathf.Lerp(audioTrackParent.position.x, Level.GetAudioTime() * -worldUnitsPerSecond, Time.deltaTime * Game.def_movementSpeed);
+            audioTrackParent.position = new Vector3(trackPosX, 0f, 0f);
 
             // i dont think that we should do anything with atrributes of beatVisual if theyre disabled
             bool state = false;
@@ -553,7 +552,7 @@ public class LevelEditor : MonoBehaviour
         // 120 bpm and 40 bars gives 551.25.
         float sampleTick = Level.GetInstance().source.clip.frequency / (((float)initData.beatPerMinute / 60) * audioWaveCountPerBeat);
         // Spacing between bars, e.g. 1.4 / 40 = 0.035 units.
-        float mult = beatLengthInWorldSpace / (float)audioWaveCountPerBeat;
+        float barSpacing = beatLengthInWorldSpace / audioWaveCountPerBeat;
 
         List<Transform> soundChunk = new List<Transform>();
         int countReturnTick = 0;
@@ -563,7 +562,7 @@ public class LevelEditor : MonoBehaviour
             soundList.Add(Instantiate(audioWaveformPrefab));
             soundList[soundList.Count - 1].gameObject.SetActive(true);
             soundList[soundList.Count - 1].SetParent(audioWaveformPrefabHolder);
-            soundList[soundList.Count - 1].localPosition = new Vector3(mult * (soundList.Count - 1), 0f, 0f);
+            soundList[soundList.Count - 1].localPosition = new Vector3(barSpacing * (soundList.Count - 1), 0f, 0f);
 
             Vector3 scale = soundList[soundList.Count - 1].localScale;
             scale.y = Mathf.Abs(samples[(int)i]);
@@ -599,7 +598,7 @@ public class LevelEditor : MonoBehaviour
         countReturnTick = 0;
 
         // Whole beats in the clip: 120 bpm over 90 s gives 180.
-        int beatCount = (int)(((float)initData.beatPerMinute / 60f) * Level.GetInstance().source.clip.length);
+        int beatCount = (int)((initData.beatPerMinute / 60f) * Level.GetInstance().source.clip.length);
         for (int i = 0; i < beatCount; ++i)
         {
             Transform t = Instantiate(beatVisualPrefab);
@@ -733,7 +732,7 @@ public class LevelEditor : MonoBehaviour
 
         uiAudioBeatOffset.text = RoundFloatToString(Level.GetInstance().beatOffset, 2);
         // The beat grid is shifted by the raw offset in world units.
-        beatVisualPrefabHolder.transform.localPosition = new Vector3(Level.GetInstance().beatOffset, 0f, 0f);
+        beatVisualPrefabHolder.localPosition = new Vector3(Level.GetInstance().beatOffset, 0f, 0f);
     }
 
     private void PreInitialize()
@@ -802,7 +801,7 @@ public class LevelEditor : MonoBehaviour
 
         yield return null;
 
-        if (initData.loadTrack == true)
+        if (initData.loadTrack)
         {
             StartCoroutine("LoadTrack");
         }
