@@ -242,7 +242,7 @@ public class Level : MonoBehaviour
 
 		// Sample position over frequency gives seconds at sample precision, e.g. 88200 / 44100 =
 		// 2.0 s.
-		return ((float)GetInstance().source.timeSamples / (float)GetInstance().source.clip.frequency);
+		return (float)GetInstance().source.timeSamples / GetInstance().source.clip.frequency;
 	}
 
 	public static bool IsCentralCore(Transform testObject)
@@ -496,11 +496,9 @@ public class Level : MonoBehaviour
 
 	public void SetColorToParticle(ParticleSystem particle, Color32 color)
 	{
-		Color col = new Color((float)color.r / 255, (float)color.g / 255, (float)color.b / 255, 1);
+		var colorOverLifetime = particle.colorOverLifetime;
 
-		var col1 = particle.colorOverLifetime;
-
-		var gradient = col1.color.gradient;
+		var gradient = colorOverLifetime.color.gradient;
 
 		GradientColorKey[] colorKeys = new GradientColorKey[gradient.colorKeys.Length];
 		GradientAlphaKey[] alphaKeys = new GradientAlphaKey[gradient.alphaKeys.Length];
@@ -516,7 +514,7 @@ public class Level : MonoBehaviour
 		}
 
 		gradient.SetKeys(colorKeys, alphaKeys);
-		col1.color = new ParticleSystem.MinMaxGradient(gradient);
+		colorOverLifetime.color = new ParticleSystem.MinMaxGradient(gradient);
 	}
 
 	private void OnLevelFinish()
@@ -548,7 +546,7 @@ public class Level : MonoBehaviour
 		uiFinishLevelHits.text = pointsCompleted + "/" + pointsTotal;
 
 		// With no notes counted this is NaN, which falls through to rank D.
-		float percentage = (float)pointsCompleted / (float)pointsTotal;
+		float percentage = (float)pointsCompleted / pointsTotal;
 
 		if (percentage == 1)
 		{
@@ -595,7 +593,7 @@ public class Level : MonoBehaviour
 		int t = 7;
 		// Gain per hit falls from 0.3 at 1x to 0.05 at 8x by whole multiplier, e.g. at 4.x it is
 		// Lerp(0.3,0.05,4/7) ≈ 0.157.
-		return Mathf.Lerp(a, b, (float)Mathf.FloorToInt(comboPointsMultiplier) / (float)t);
+		return Mathf.Lerp(a, b, (float)Mathf.FloorToInt(comboPointsMultiplier) / t);
 	}
 
 	private bool IsLevelFinished()
@@ -644,16 +642,16 @@ public class Level : MonoBehaviour
 		LoadingLevelScreen.Show(string.Empty, string.Empty, LoadingLevelScreen.LevelType.Menu, null, null);
 	}
 
-	public void OnClickScoreChange(float i)
+	public void OnClickScoreChange(float rating)
 	{
 		// A rated track shows only its saved rating.
-		if (PlayerPrefs.HasKey("musicStar_ratedMusicId_" + musicId) && i != PlayerPrefs.GetFloat("musicStar_ratedMusicId_" + musicId))
+		if (PlayerPrefs.HasKey("musicStar_ratedMusicId_" + musicId) && rating != PlayerPrefs.GetFloat("musicStar_ratedMusicId_" + musicId))
 		{
 			return;
 		}
 
 		// Rating is a 0..1 fraction used as bar width; the prompt shows it times five as stars.
-		finishMusicRate = (float)Math.Round((double)i, 2);
+		finishMusicRate = (float)Math.Round(rating, 2);
 		uiFinishScoreView.localScale = new Vector3(finishMusicRate, 1, 1);
 	}
 
@@ -679,14 +677,13 @@ public class Level : MonoBehaviour
 		// Negating x makes a right push give a negative angle, mapped below to 270, so angles grow
 		// anticlockwise from straight up.
 		float angle = Mathf.Atan2(-inputs.x, inputs.z) * Mathf.Rad2Deg; // return ranges -180 to 180;
-		float angle2 = angle;
 
-		if (angle2 < 0)
+		if (angle < 0)
 		{
-			angle2 += 360;
+			angle += 360;
 		}
 
-		return angle2;
+		return angle;
 	}
 
 	/// <summary>
