@@ -309,8 +309,8 @@ public class NetworkMessageHandler
 
             case NetworkMessage.Type.server_answerHighscore:
                 int highscoreCount = data.GetByte();
+                int selfRank = -1;
                 int selfScore = -1;
-                int selfId = -1;
                 List<string> names = new List<string>();
                 List<int> scores = new List<int>();
 
@@ -320,8 +320,8 @@ public class NetworkMessageHandler
                     if (userId == PlayerPrefs.GetInt("MusicStarUserId"))
                     {
                         string userName = data.GetString(data.GetByte());
-                        selfId = data.GetInt();
                         selfScore = data.GetInt();
+                        selfRank = data.GetInt();
                     }
                     else
                     {
@@ -331,7 +331,7 @@ public class NetworkMessageHandler
                     }
                 }
 
-                MusicList.ShowHighscore(names, scores, selfScore, selfId);
+                MusicList.ShowHighscore(names, scores, selfRank, selfScore);
                 break;
 
             case NetworkMessage.Type.server_answerPublishMusicKey:
@@ -480,12 +480,12 @@ public class NetworkMessageHandler
         if(type == MusicEditorList.UploadMusicType.track)
         {
             ProgressBar.ShowDummy("Uploading track file");
-            ProgressBar.UpdateProgress((float)data.id / (float)maxSize);
+            ProgressBar.UpdateProgress((float)data.id / maxSize);
         }
         else
         {
             ProgressBar.ShowDummy("Uploading music file");
-            ProgressBar.UpdateProgress((float)data.id / (float)maxSize);
+            ProgressBar.UpdateProgress((float)data.id / maxSize);
         }
         NetworkMessage message = new NetworkMessage();
         message.data.Put((byte)NetworkMessage.Type.client_requestPublishMusicData);
