@@ -148,7 +148,7 @@ public class Game : MonoBehaviour
                             {
                                 case "info":
                                     username = reader.GetAttribute("username");
-                                    noAdsPurchase = reader.GetAttribute("noAdsPurchase") == "1" ? true : false;
+                                    noAdsPurchase = reader.GetAttribute("noAdsPurchase") == "1";
                                     break;
 
                                 case "lastTimePlayed":

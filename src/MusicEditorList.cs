@@ -291,15 +291,14 @@ public class MusicEditorList : MonoBehaviour
     {
         //INIT MUSIC OPTIONS
         List<string> sortList = new List<string>();
-        // Fills the dropdown with the first five sort names; SortTypeToString needs at least five
-        // entries.
-        for (int i = 0; i < 5; i++)
+        // Fills the dropdown with a name for every sort type before _max.
+        for (int i = 0; i < (int)MusicList.SortType._max; i++)
             sortList.Add(MusicList.SortTypeToString[i]);
 
         uiSortDropdown.ClearOptions();
         uiSortDropdown.AddOptions(sortList);
-        // Starts on the second sort option.
-        uiSortDropdown.value = 1;
+        // Starts sorted by name.
+        uiSortDropdown.value = (int)MusicList.SortType.name;
 
         GetMusicListFromAndroid();
         RefreshMusicList();
@@ -336,7 +335,7 @@ public class MusicEditorList : MonoBehaviour
 
         var directory = new DirectoryInfo(Game.android_gameFolderPath + selectedMusic.name + "/");
         FileInfo[] tracks = null;
-        bool doPlatformFolderExist = false;
+        bool isTrackFound = false;
         XmlReaderSettings settings = new XmlReaderSettings();
 
         // The track is looked for in the game folder, where LevelEditor.SaveTrack writes it.
@@ -346,13 +345,13 @@ public class MusicEditorList : MonoBehaviour
             if (tracks != null)
             {
                 if (tracks.Length != 0)
-                    doPlatformFolderExist = true;
+                    isTrackFound = true;
             }
         }
 
         uiMusicInfo.GetChild(0).GetComponent<Text>().text = music.name;
 
-        if (!doPlatformFolderExist)
+        if (!isTrackFound)
         {
             uiMusicInfo.GetChild(1).GetComponent<InputField>().text = string.Empty;
             uiMusicInfo.GetChild(2).GetComponent<InputField>().text = string.Empty;
