@@ -464,7 +464,7 @@ public class LevelEditor : MonoBehaviour
                 uiAudioTimeScrollbar.value = (1f / Level.GetInstance().source.clip.length * (int)Level.GetInstance().source.time);
 
             // World units per second: 1.4 units per beat at 120 bpm (0.5 s a beat) gives 2.8.
-            float worldUnitsPerSecond = beatLengthInWorldSpace * (1f / (60f / initData.beatPerMinute));
+            float worldUnitsPerSecond = beatLengthInWorldSpace * (1f / beatTime);
             // Eases the track toward the place for the current time instead of jumping there.
             float trackPosX = Mathf.Lerp(audioTrackParent.position.x, Level.GetAudioTime() * -worldUnitsPerSecond, Time.deltaTime * Game.def_movementSpeed);
             audioTrackParent.position = new Vector3(trackPosX, 0f, 0f);

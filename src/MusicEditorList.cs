@@ -140,7 +140,7 @@ public class MusicEditorList : MonoBehaviour
                 Game.SaveUserInformation();
                 LevelEditor.Initialize(new LevelEditor.InitializeData
                 {
-                    beatPerMinute = int.Parse(uiBPMInputField.text),
+                    beatPerMinute = selectedBPM,
                     loadTrack = IsTracklistCreated(selectedMusic) && selectedMusic.loadedBPM == selectedBPM,
                     musicName = selectedMusic.name,
                     originalTrack = false,
